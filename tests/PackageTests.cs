@@ -20,7 +20,7 @@ public class PackageTests
         var steps = new List<Tuple<int, string>>();
         Package.Install(root, true, false, (p, t) => steps.Add(Tuple.Create(p, t)));
         Assert.Equal(Tuple.Create(100, "安装完成"), steps.Last());
-        foreach (Item item in Package.Data.Files) Assert.Equal(item.Sha256, Package.HashFile(Path.Combine(root, item.Path)));
+        foreach (Item item in Package.Manifest.Files) Assert.Equal(item.Sha256, Package.HashFile(Path.Combine(root, item.Path)));
         Assert.True(Package.IsMarker(root, Package.Marker, Package.ProductId) && Package.IsMarker(root, Package.QaMarker, Package.QaId) && File.Exists(Path.Combine(root, "Uninstall.exe")));
         Process.Start(new ProcessStartInfo(Path.Combine(root, "Uninstall.exe"), "--silent --qa") { UseShellExecute = false }).WaitForExit();
         for (int i = 0; i < 100 && Directory.GetFileSystemEntries(root).Length > 1; i++) Thread.Sleep(100);

@@ -19,7 +19,7 @@ internal static class Package {
     internal const string Marker = ".sc-pro-install-id";
     internal const string QaMarker = ".sc-pro-qa";
     internal static readonly System.Web.Script.Serialization.JavaScriptSerializer Json = new System.Web.Script.Serialization.JavaScriptSerializer();
-    internal static readonly Payload Data = LoadManifest();
+    internal static readonly Payload Manifest = LoadManifest();
 
     internal static Payload LoadManifest() {
         using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("sc.manifest"))
@@ -64,35 +64,35 @@ internal static class Package {
     internal static void Install(string root, bool qa, bool desktop, Action<int, string> progress) {
         root = Canonical(root); ValidateInstall(root, qa);
         using (Stream payload = Assembly.GetExecutingAssembly().GetManifestResourceStream("sc.payload")) {
-            if (Hash(payload) != Data.ZipSha256) throw new IOException("安装包校验失败，请重新下载。");
+            if (Hash(payload) != Manifest.ZipSha256) throw new IOException("安装包校验失败，请重新下载。");
             payload.Position = 0;
             using (ZipArchive zip = new ZipArchive(payload, ZipArchiveMode.Read)) {
                 ZipArchiveEntry[] entries = zip.Entries.Where(e => !e.FullName.EndsWith("/")).ToArray();
-                if (entries.Length != Data.Files.Length) throw new IOException("安装包文件清单不一致。");
+                if (entries.Length != Manifest.Files.Length) throw new IOException("安装包文件清单不一致。");
                 Directory.CreateDirectory(root);
                 File.WriteAllText(Path.Combine(root, Marker), ProductId, Encoding.UTF8);
                 if (qa) File.WriteAllText(Path.Combine(root, QaMarker), QaId, Encoding.UTF8);
-                for (int i = 0; i < Data.Files.Length; i++) {
-                    Item item = Data.Files[i]; ZipArchiveEntry e = zip.GetEntry(item.Path);
+                for (int i = 0; i < Manifest.Files.Length; i++) {
+                    Item item = Manifest.Files[i]; ZipArchiveEntry e = zip.GetEntry(item.Path);
                     if (e == null || e.Length != item.Length) throw new IOException("安装文件缺失：" + item.Path);
                     string target = Destination(root, item.Path); Directory.CreateDirectory(Path.GetDirectoryName(target));
                     if (item.Path == "SC Pro.exe") NormalizeOwnedCase(target);
                     using (Stream inp = e.Open()) using (FileStream outp = new FileStream(target, FileMode.Create, FileAccess.Write, FileShare.None)) inp.CopyTo(outp);
                     if (HashFile(target) != item.Sha256) throw new IOException("安装文件校验失败：" + item.Path);
-                    progress((i + 1) * 94 / Data.Files.Length, item.Path);
+                    progress((i + 1) * 94 / Manifest.Files.Length, item.Path);
                 }
             }
         }
         string uninstaller = Path.Combine(root, "Uninstall.exe");
         using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("sc.uninstaller"))
         using (FileStream o = File.Create(uninstaller)) s.CopyTo(o);
-        if (HashFile(uninstaller) != Data.UninstallerSha256) throw new IOException("卸载程序校验失败。");
+        if (HashFile(uninstaller) != Manifest.UninstallerSha256) throw new IOException("卸载程序校验失败。");
         if (!qa) {
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RegPath)) {
-                k.SetValue("DisplayName", "SC Pro"); k.SetValue("DisplayVersion", Data.Version); k.SetValue("Publisher", "SC Pro"); k.SetValue("InstallLocation", root); k.SetValue("UninstallString", "\"" + uninstaller + "\"");
+                k.SetValue("DisplayName", "SC Pro"); k.SetValue("DisplayVersion", Manifest.Version); k.SetValue("Publisher", "SC Pro"); k.SetValue("InstallLocation", root); k.SetValue("UninstallString", "\"" + uninstaller + "\"");
                 k.SetValue("QuietUninstallString", "\"" + uninstaller + "\" --silent"); k.SetValue("DisplayIcon", Path.Combine(root, "sc-pro.ico"));
                 k.SetValue("NoModify", 1, RegistryValueKind.DWord); k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
-                k.SetValue("EstimatedSize", (int)(Data.Files.Sum(f => f.Length) / 1024), RegistryValueKind.DWord);
+                k.SetValue("EstimatedSize", (int)(Manifest.Files.Sum(f => f.Length) / 1024), RegistryValueKind.DWord);
             }
             string menu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "SC Pro");
             Directory.CreateDirectory(menu);
@@ -122,7 +122,7 @@ internal static class Package {
     internal static void Uninstall(string root, bool qa) {
         root = Canonical(root); ValidateRoot(root);
         if (!IsMarker(root, Marker, ProductId) || (qa && !IsMarker(root, QaMarker, QaId))) throw new IOException("未找到本安装程序的有效标记，未移除任何文件。");
-        string[] files = Data.Files.Select(f => Destination(root, f.Path)).ToArray();
+        string[] files = Manifest.Files.Select(f => Destination(root, f.Path)).ToArray();
         foreach (string f in files) RemoveFile(f);
         if (!qa) {
             using (RegistryKey k = Registry.CurrentUser.OpenSubKey(RegPath)) {
